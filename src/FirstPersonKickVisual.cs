@@ -21,6 +21,8 @@ internal class FirstPersonKickVisual : MonoBehaviour
     private Transform _armLeft;
     private Transform _armRight;
     private Renderer _foreArmRenderer;
+    private Quaternion _thighRest;
+    private Quaternion _shinRest;
     
     /// <summary>
     /// Starts at zero, so the curve also runs as soon as the component is added; after reaching
@@ -82,7 +84,9 @@ internal class FirstPersonKickVisual : MonoBehaviour
             fpThigh.transform.localScale = Vector3.one * (0.00999f / localVisor.localScale.y);
             _thigh = fpThigh.transform;
 
-            _shin = _thigh.Find("spine/shin.R");
+            _shin = _thigh.Find("shin.R");
+            _thighRest = _thigh.localRotation;
+            _shinRest = _shin?.localRotation ?? Quaternion.identity;
             _foot = _thigh.Find("toes.R");
         }
 
@@ -150,13 +154,13 @@ internal class FirstPersonKickVisual : MonoBehaviour
         // Apply local bone rotations during LateUpdate (overrides animator default poses)
         if (_thigh != null)
         {
-            // Each angle is applied about the parent's X axis, before the clone's existing local
-            // rotation; e.g. at t = 0.6 the hold phase gives thigh -92 and shin -5 degrees.
-            _thigh.localRotation = Quaternion.Euler(thighAngle, 0f, 0f) * _thigh.localRotation;
+            // Each angle is applied about the parent's X axis, before the pose the clone had when
+            // it was built; e.g. at t = 0.6 the hold phase gives thigh -92 and shin -5 degrees.
+            _thigh.localRotation = Quaternion.Euler(thighAngle, 0f, 0f) * _thighRest;
         }
         if (_shin != null)
         {
-            _shin.localRotation = Quaternion.Euler(shinAngle, 0f, 0f) * _shin.localRotation;
+            _shin.localRotation = Quaternion.Euler(shinAngle, 0f, 0f) * _shinRest;
         }
     }
 

@@ -37,8 +37,7 @@ public abstract class PluginTest
         (Plugin.DoorBreachEnabled.Value, Plugin.DoorBreachChance.Value, Plugin.ShowFirstPersonLeg.Value) = (true, 0.5f, true);
         Level.Local.sprintMeter = 1f;
         Level.Local.gameplayCamera.transform.localRotation = Quaternion.identity;
-        Engine.Frame(2f);
-        Output.GetStringBuilder().Clear();
+        PastCooldown();
     }
 
     protected static string Said => Output.ToString();

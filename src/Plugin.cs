@@ -365,7 +365,8 @@ public class Plugin : BaseUnityPlugin
 
     /// <summary>
     /// Applies cost and visuals first, then resolves at most one target: the enemy pass returns on
-    /// the first live enemy, and the door pass runs only when no enemy was handled.
+    /// the nearest live enemy in front of any wall, and the door pass runs only when no enemy was
+    /// handled.
     /// </summary>
     private static void PerformKick(PlayerControllerB player)
     {
@@ -405,6 +406,8 @@ public class Plugin : BaseUnityPlugin
             Physics.AllLayers,
             QueryTriggerInteraction.Collide
         );
+        // Unity returns the hits in no set order, so both passes take them nearest first.
+        System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
 
         // The sweep is a 0.45 m sphere along the unflattened camera forward for KickRange metres,
         // across all layers and including triggers. The set stops one enemy from being handled
@@ -418,6 +421,9 @@ public class Plugin : BaseUnityPlugin
             EnemyAI enemy = hit.collider.GetComponent<EnemyAICollisionDetect>()?.mainScript ?? hit.collider.GetComponentInParent<EnemyAI>();
             // Enemies are resolved from an EnemyAICollisionDetect's main script first, else from
             // an EnemyAI on a parent; dead enemies and ones already seen are skipped.
+            // A solid collider other than an enemy or the kicker's own body, such as a wall or a
+            // closed door, ends the enemy pass, so nothing behind it is kicked.
+            if (enemy == null && !hit.collider.isTrigger && hit.collider.GetComponentInParent<PlayerControllerB>() != player) break;
             if (enemy == null || enemy.isEnemyDead || !hitEnemies.Add(enemy)) continue;
 
             // Push back NavMesh agent
@@ -450,8 +456,9 @@ public class Plugin : BaseUnityPlugin
         // --- Doors ---
         if (!DoorBreachEnabled.Value) return;
 
-        // Reached only when no enemy was hit. The first collider with a locked DoorLock on itself
-        // or a parent decides the outcome, and the loop ends after it either way.
+        // Reached only when no enemy was hit before a solid collider. The nearest collider with a
+        // locked DoorLock on itself or a parent decides the outcome, and the loop ends after it
+        // either way.
         foreach (var hit in hits)
         {
             if (hit.collider == null) continue;

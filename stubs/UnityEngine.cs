@@ -350,7 +350,10 @@ namespace UnityEngine
         }
     }
 
-    public class Collider : Component { }
+    public class Collider : Component
+    {
+        public bool isTrigger { get; set; }
+    }
 
     public class SphereCollider : Collider
     {

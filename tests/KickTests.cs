@@ -43,6 +43,14 @@ public class KickTests : PluginTest
         Assert.Equal((0f, 3), (dead.stunTime, dead.enemyHP));
         Assert.Contains("[Game] Noise at", Said);
         Assert.Contains("Spartan kicked Crawler!", Said);
+
+        // A locked door in front of the Bug blocks the kick: the door is tried and the Bug is untouched.
+        var door = Level.Door(1.5f);
+        Plugin.DoorBreachChance.Value = 1f;
+        PastCooldown();
+        Kick();
+        Assert.False(door.isLocked);
+        Assert.Equal((0f, 3), (bug.stunTime, bug.enemyHP));
     }
 
     [Fact]
@@ -138,7 +146,7 @@ public class KickTests : PluginTest
         Assert.True(door.isLocked);
 
         Plugin.DoorBreachEnabled.Value = true;
-        var enemy = Level.Enemy("Crawler", 2.5f);
+        var enemy = Level.Enemy("Crawler", 1.5f);
         PastCooldown();
         Kick();
         Assert.True(door.isLocked);

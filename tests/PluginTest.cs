@@ -32,6 +32,8 @@ public abstract class PluginTest
         foreach (var door in Level.Doors) Object.Destroy(door.gameObject);
         Level.Enemies.Clear();
         Level.Doors.Clear();
+        // A frame hands on the last test's messages before the new level starts.
+        Engine.Frame();
         Level.NewLevel();
         (Plugin.Enabled.Value, Plugin.Keybind.Value, Plugin.RequireEnoughStamina.Value) = (true, "MiddleMouse", false);
         (Plugin.DoorBreachEnabled.Value, Plugin.DoorBreachChance.Value, Plugin.ShowFirstPersonLeg.Value) = (true, 0.5f, true);

@@ -19,7 +19,7 @@ internal class FirstPersonKickVisual : MonoBehaviour
     private Transform _foot;
     private Transform _armTorso;
     private Transform _armLeft;
-    private Transform _armRight;
+    private Transform _handLeft;
     private Renderer _foreArmRenderer;
     private Quaternion _thighRest;
     private Quaternion _shinRest;
@@ -46,26 +46,26 @@ internal class FirstPersonKickVisual : MonoBehaviour
     {
         _visualsReady = true;
         var localVisor = player.localVisor;
-        var classic = player.thisPlayerBody;
+        var body = player.thisPlayerBody;
         var animRoot = player.playerBodyAnimator.transform;
 
-        var animTorso = animRoot.Find("spine.002/shoulder.L/arm.L")?.gameObject;
-        var classicTorso = classic.Find("spine.002/shoulder.L/arm.L/forearm.L/hand.L/HandObject_L")?.gameObject;
+        var animArm = animRoot.Find("spine.002/shoulder.L/arm.L")?.gameObject;
+        var handObject = body.Find("spine.002/shoulder.L/arm.L/forearm.L/hand.L/HandObject_L")?.gameObject;
 
-        if (animTorso != null && classicTorso != null)
+        if (animArm != null && handObject != null)
         {
-            var fpTorso = Instantiate(animTorso);
+            var fpTorso = Instantiate(animArm);
             fpTorso.name = "SK_FP_Torso";
             // Scale divides by the visor's y scale, e.g. a visor scale of 0.5 doubles the clone;
             // the torso clone then sits at the origin of HandObject_L with no extra rotation.
             fpTorso.transform.localScale = Vector3.one * (3.65f / localVisor.localScale.y);
-            fpTorso.transform.SetParent(classicTorso.transform, false);
+            fpTorso.transform.SetParent(handObject.transform, false);
             fpTorso.transform.localPosition = Vector3.zero;
             fpTorso.transform.localRotation = Quaternion.identity;
             _armTorso = fpTorso.transform;
 
             _armLeft = fpTorso.transform.Find("arm.L");
-            _armRight = fpTorso.transform.Find("arm.L/forearm.L/hand.L");
+            _handLeft = fpTorso.transform.Find("arm.L/forearm.L/hand.L");
             
             var foreArmObj = _armLeft?.Find("forearm.L")?.gameObject;
             _foreArmRenderer = foreArmObj?.GetComponent<Renderer>();

@@ -67,8 +67,7 @@ internal class FirstPersonKickVisual : MonoBehaviour
             _armLeft = fpTorso.transform.Find("arm.L");
             _handLeft = fpTorso.transform.Find("arm.L/forearm.L/hand.L");
             
-            var foreArmObj = _armLeft?.Find("forearm.L")?.gameObject;
-            _foreArmRenderer = foreArmObj?.GetComponent<Renderer>();
+            _foreArmRenderer = _armLeft?.Find("forearm.L")?.GetComponent<Renderer>();
         }
 
         var animThigh = animRoot.Find("spine/thigh.R")?.gameObject;
